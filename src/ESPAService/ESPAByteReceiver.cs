@@ -110,8 +110,9 @@ namespace ESPAService {
         }
 
         /// <summary>
-        /// Matching BCC: send ACK, then deliver and clear the buffer. Mismatch: send a NACK and
-        /// keep the bytes. Either way the next frame is awaited in SELECTED.
+        /// Matching BCC: send ACK, then deliver the frame. Mismatch: send a NACK and drop it, so
+        /// that the repeated frame is read alone. Either way the buffer is cleared and the next
+        /// frame is awaited in SELECTED.
         /// </summary>
         private void HandleBcc(byte newByte)
         {
@@ -119,12 +120,12 @@ namespace ESPAService {
             {
                 serialCom.SendACK();
                 HandleValidMessage(message);
-                message.Clear();
             }
             else
             {
                 serialCom.Send1NACK();
             }
+            message.Clear();
             state = State.SELECTED;
         }
 

@@ -50,6 +50,7 @@ namespace ESPAService {
 
             // Tell quartz to schedule the job using our trigger
             await scheduler.ScheduleJob(job, trigger);
+            await scheduler.Start();
         }
 
         /// <summary>

@@ -89,7 +89,7 @@ namespace ESPAService.Handler
 
                 // Responses come back in the order of Tokens, so index i maps to
                 // registrationTokens[i].
-                var response = await FirebaseMessaging.DefaultInstance.SendMulticastAsync(message);
+                var response = await FirebaseMessaging.DefaultInstance.SendEachForMulticastAsync(message);
                 if (response.FailureCount > 0)
                 {
                     string tokens = "";

@@ -1,5 +1,6 @@
 using PdfSharp;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System;
@@ -21,6 +22,8 @@ namespace ESPAService.Handler
 		public PrintHandler(Log log)
 		{
 			this.log = log;
+			// Without installed fonts (as on Linux) PDFsharp falls back to this resolver.
+			GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
 
 			// An empty or missing Printer setting only disables printing here; HandleAlert checks
 			// it again on every alert.
@@ -60,7 +63,7 @@ namespace ESPAService.Handler
 		private void PrintPage(string path, string line)
 		{
 			// Here path is joined directly to the line, so it must end with a separator, unlike
-			// the DocPath joins below, which add "\\".
+			// the DocPath joins below, which use Path.Combine.
 			string file = path + line + ".pdf";
 			if (!File.Exists(file))
 			{
@@ -129,8 +132,8 @@ namespace ESPAService.Handler
 			XGraphics gfx = XGraphics.FromPdfPage(page);
 
 			// Create a fonts for drawing the text to the PDF file.
-			XFont titleFont = new XFont("Verdana", 15, XFontStyle.Regular);
-			XFont font = new XFont("Verdana", 12, XFontStyle.Regular);
+			XFont titleFont = new XFont("Verdana", 15, XFontStyleEx.Regular);
+			XFont font = new XFont("Verdana", 12, XFontStyleEx.Regular);
 
 			// Text letzte Zeile
 			int y = 50;
@@ -157,13 +160,13 @@ namespace ESPAService.Handler
 			}
 
 			// Line approval
-			AddPage(document, ConfigurationManager.AppSettings["DocPath"] + "\\" + e.Line + ".pdf");
+			AddPage(document, Path.Combine(ConfigurationManager.AppSettings["DocPath"], e.Line + ".pdf"));
 
 			// Group approval
-			AddPage(document, ConfigurationManager.AppSettings["DocPath"] + "\\" + e.Line + "D.pdf");
+			AddPage(document, Path.Combine(ConfigurationManager.AppSettings["DocPath"], e.Line + "D.pdf"));
 
 			// Sensor approval
-			AddPage(document, ConfigurationManager.AppSettings["DocPath"] + "\\D" + e.Line + ".pdf");
+			AddPage(document, Path.Combine(ConfigurationManager.AppSettings["DocPath"], "D" + e.Line + ".pdf"));
 
 			// Generate PDF in memory and send it to the printer
 			byte[] data;
