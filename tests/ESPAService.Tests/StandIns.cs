@@ -26,6 +26,12 @@ namespace ESPAService.Tests
         {
             // Mono writes Log's entries to this folder, one file each.
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
+            // Mono's System.Web puts its own config system in place on first use; in a test host
+            // that one finds no appSettings, so the test's own is put back.
+            var field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var own = ConfigurationManager.AppSettings.Count > 0 ? field.GetValue(null) : null;
+            System.Web.HttpUtility.UrlEncode("a b");
+            field.SetValue(null, own);
         }
 
         private static string FindRepo(string dir)
