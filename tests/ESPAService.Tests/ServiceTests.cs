@@ -23,6 +23,7 @@ namespace ESPAService.Tests
             var socat = StandIns.PtyPair(out var service, out _);
             StandIns.SetSetting("ComPort", service);
             var configs = StandIns.Records("config").Count;
+            var printed = StandIns.Settled("printer");
             var mark = StandIns.LogMark();
             try
             {
@@ -34,6 +35,9 @@ namespace ESPAService.Tests
                     StandIns.WaitForLog("Serial port " + service + " opened", mark);
                     // Loaded once by the handler and once more by the Quartz job that fires at start.
                     StandIns.WaitFor("config", configs, 2);
+                    // PrintMessageOnStartup prints a test page.
+                    var job = (string)StandIns.WaitFor("printer", printed)[0]["file"];
+                    Assert.Contains("TestPage / TestMelder", StandIns.Run("pdftotext", job + " -"));
                     typeof(ServiceBase).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(espaService, null);
                     StandIns.WaitForLog("ESPA Service: Stop", mark);

@@ -48,6 +48,19 @@ namespace ESPAService.Tests
             return File.Exists(file) ? File.ReadAllLines(file).Select(JObject.Parse).ToList() : new List<JObject>();
         }
 
+        /// <summary>The count of records once the stand-in has had nothing new for a second.</summary>
+        public static int Settled(string name)
+        {
+            var count = Records(name).Count;
+            while (true)
+            {
+                Thread.Sleep(1000);
+                var now = Records(name).Count;
+                if (now == count) return count;
+                count = now;
+            }
+        }
+
         /// <summary>Waits until the stand-in has recorded count entries after the first from.</summary>
         public static List<JObject> WaitFor(string name, int from, int count = 1, int seconds = 15)
         {
