@@ -52,9 +52,9 @@ namespace System.IO.Ports
                     DataReceived?.Invoke(this, new SerialDataReceivedEventArgs());
                 }
             }
-            catch (Exception) when (input == null || !input.CanRead)
+            catch (Exception)
             {
-                // closed under the reader
+                // The port was closed or the device went away: the reader ends.
             }
         }
 
