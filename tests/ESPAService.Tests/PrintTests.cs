@@ -28,6 +28,8 @@ namespace ESPAService.Tests
         public void AlarmPrintsInfoPageAndZoneDocumentsAndAFaultPrintsNothing()
         {
             var docs = new[] { Document("12.pdf", 1), Document("12D.pdf", 2) };
+            var missing = Path.Combine(StandIns.State, "docs", "D12.pdf");
+            File.Delete(missing);
             var printed = StandIns.Settled("printer");
             var mark = StandIns.LogMark();
             try
@@ -35,7 +37,7 @@ namespace ESPAService.Tests
                 fixture.Handler.HandleEvent(StandIns.Message("Stoer Grp 12/1"));
                 fixture.Handler.HandleEvent(StandIns.Message("Feuer Grp 12/3"));
                 var job = (string)StandIns.WaitFor("printer", printed)[0]["file"];
-                StandIns.WaitForLog("File does not exist: " + Path.Combine(StandIns.State, "docs", "D12.pdf"), mark);
+                StandIns.WaitForLog("File does not exist: " + missing, mark);
 
                 Assert.Equal(1 + 1 + 2, PdfReader.Open(job, PdfDocumentOpenMode.Import).PageCount);
                 var text = StandIns.Run("pdftotext", "-f 1 -l 1 " + job + " -");
