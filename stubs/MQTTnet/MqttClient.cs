@@ -1,6 +1,6 @@
 // Stand-in for the MQTTnet 3.x client (not served for net48): only the members MQTTnetHandler
 // calls, as a small MQTT 3.1.1 client over TLS. CONNECT with client id and credentials, SUBSCRIBE,
-// PUBLISH at QoS 0 to 2, incoming PUBLISH to the received handler, keep-alive and DISCONNECT.
+// PUBLISH at QoS 2, incoming PUBLISH to the received handler, keep-alive and DISCONNECT.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -27,7 +27,6 @@ namespace MQTTnet
     public enum MqttQualityOfServiceLevel
     {
         AtMostOnce = 0,
-        AtLeastOnce = 1,
         ExactlyOnce = 2
     }
 
@@ -160,7 +159,6 @@ namespace MQTTnet.Client.Disconnecting
 {
     public class MqttClientDisconnectedEventArgs : EventArgs
     {
-        public Exception Exception { get; set; }
     }
 }
 
@@ -203,7 +201,7 @@ namespace MQTTnet.Client
 
     internal class MqttClient : IMqttClient
     {
-        private const byte CONNECT = 1, CONNACK = 2, PUBLISH = 3, PUBACK = 4, PUBREC = 5, PUBREL = 6,
+        private const byte CONNECT = 1, CONNACK = 2, PUBLISH = 3, PUBREC = 5, PUBREL = 6,
             PUBCOMP = 7, SUBSCRIBE = 8, SUBACK = 9, PINGREQ = 12, PINGRESP = 13, DISCONNECT = 14;
 
         private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
@@ -336,16 +334,13 @@ namespace MQTTnet.Client
             }
             body.Write(message.Payload, 0, message.Payload.Length);
 
-            var first = qos == 0 ? null : Expect(qos == 1 ? PUBACK : PUBREC, id);
+            var pubrec = qos == 0 ? null : Expect(PUBREC, id);
             await WritePacket(PUBLISH << 4 | qos << 1, body.ToArray());
-            if (first == null) return;
-            await WithTimeout(first.Task, TimeSpan.FromSeconds(10));
-            if (qos == 2)
-            {
-                var pubcomp = Expect(PUBCOMP, id);
-                await WritePacket(PUBREL << 4 | 0x02, new[] { (byte)(id >> 8), (byte)id });
-                await WithTimeout(pubcomp.Task, TimeSpan.FromSeconds(10));
-            }
+            if (pubrec == null) return;
+            await WithTimeout(pubrec.Task, TimeSpan.FromSeconds(10));
+            var pubcomp = Expect(PUBCOMP, id);
+            await WritePacket(PUBREL << 4 | 0x02, new[] { (byte)(id >> 8), (byte)id });
+            await WithTimeout(pubcomp.Task, TimeSpan.FromSeconds(10));
         }
 
         public void Dispose()
@@ -378,7 +373,7 @@ namespace MQTTnet.Client
                         if (n <= 0) throw new EndOfStreamException();
                         read += n;
                     }
-                    Dispatch(first >> 4, first & 0x0F, body);
+                    Dispatch(first >> 4, body);
                 }
             }
             catch (Exception e)
@@ -398,40 +393,31 @@ namespace MQTTnet.Client
             Close();
             if (wasConnected)
             {
-                disconnectedHandler?.Invoke(new MqttClientDisconnectedEventArgs { Exception = failure });
+                disconnectedHandler?.Invoke(new MqttClientDisconnectedEventArgs());
             }
         }
 
-        private void Dispatch(int type, int flags, byte[] body)
+        private void Dispatch(int type, byte[] body)
         {
             switch (type)
             {
                 case PUBLISH:
                     var topicLength = body[0] << 8 | body[1];
                     var topic = Encoding.UTF8.GetString(body, 2, topicLength);
-                    var qos = (flags >> 1) & 0x03;
-                    var start = 2 + topicLength + (qos > 0 ? 2 : 0);
+                    // Every subscription is at QoS 0, so the broker sends no packet id and wants
+                    // no answer.
+                    var start = 2 + topicLength;
                     var payload = new byte[body.Length - start];
                     Array.Copy(body, start, payload, 0, payload.Length);
-                    if (qos > 0)
-                    {
-                        var reply = (qos == 1 ? PUBACK : PUBREC) << 4;
-                        var id = new[] { body[2 + topicLength], body[3 + topicLength] };
-                        Task.Run(() => WritePacket(reply, id));
-                    }
                     var handler = receivedHandler;
                     Task.Run(() => handler?.Invoke(new MqttApplicationMessageReceivedEventArgs
                     {
                         ApplicationMessage = new MqttApplicationMessage
                         {
                             Topic = topic,
-                            Payload = payload,
-                            QualityOfServiceLevel = (MqttQualityOfServiceLevel)qos
+                            Payload = payload
                         }
                     }));
-                    break;
-                case PUBREL:
-                    Task.Run(() => WritePacket(PUBCOMP << 4, new[] { body[0], body[1] }));
                     break;
                 case CONNACK:
                     Complete(CONNACK, 0, body);
