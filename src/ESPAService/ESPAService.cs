@@ -10,6 +10,7 @@ namespace ESPAService {
     public class ESPAService : ServiceBase {
         private readonly Log log;
         private SerialCom serialCom;
+        private IScheduler scheduler;
         /// <summary>
         /// Static so the nested Quartz job, which is created without a reference to the service,
         /// can reach the handler.
@@ -46,7 +47,7 @@ namespace ESPAService {
                 .Build();
                 
             // Grab the Scheduler instance from the Factory
-            var scheduler = await new StdSchedulerFactory().GetScheduler();
+            scheduler = await new StdSchedulerFactory().GetScheduler();
 
             // Tell quartz to schedule the job using our trigger
             await scheduler.ScheduleJob(job, trigger);
@@ -74,6 +75,7 @@ namespace ESPAService {
             // serialCom is set only after the await in OnStart, so a stop that comes early would
             // meet null here.
             serialCom.ClosePort();
+            scheduler.Shutdown().Wait();
             log.Info("ESPA Service: Stop", Log.ID_APP_STOP, Log.CATEGORY_APPLICATION);
             serialCom.Dispose();
             serialCom = null;
