@@ -279,27 +279,27 @@ namespace ESPAService
     /// </summary>
     private void FillLocationInfo(CookedESPAInfo cookedESPA, ESPAInfo info)
     {
-      if (linenBezeichnungen.ContainsKey(cookedESPA.Line))
+      if (linenBezeichnungen.TryGetValue(cookedESPA.Line, out var location))
       {
-        cookedESPA.Location = linenBezeichnungen[cookedESPA.Line];
+        cookedESPA.Location = location;
       }
       else
       {
         cookedESPA.Location = Encoding.ASCII.GetString(info.ESPAInfoData[1].Data);
       }
 
-      if (linenMelderart.ContainsKey(cookedESPA.Line))
+      if (linenMelderart.TryGetValue(cookedESPA.Line, out var melderart))
       {
-        cookedESPA.Info = linenMelderart[cookedESPA.Line];
+        cookedESPA.Info = melderart;
       }
       else
       {
         int iLine;
         if (int.TryParse(cookedESPA.Line,out iLine))
         {
-          if (linenMelderart.ContainsKey(iLine.ToString()))
+          if (linenMelderart.TryGetValue(iLine.ToString(), out var iMelderart))
           {
-            cookedESPA.Info = linenMelderart[iLine.ToString()];
+            cookedESPA.Info = iMelderart;
           }
         }
       }

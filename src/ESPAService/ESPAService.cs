@@ -72,12 +72,12 @@ namespace ESPAService {
 
         protected override void OnStop()
         {
-            // serialCom is set only after the await in OnStart, so a stop that comes early would
-            // meet null here.
-            serialCom.ClosePort();
-            scheduler.Shutdown().Wait();
+            // serialCom and scheduler are set only after the awaits in OnStart, so a stop that
+            // comes early finds them null.
+            serialCom?.ClosePort();
+            scheduler?.Shutdown().Wait();
             log.Info("ESPA Service: Stop", Log.ID_APP_STOP, Log.CATEGORY_APPLICATION);
-            serialCom.Dispose();
+            serialCom?.Dispose();
             serialCom = null;
         }
         

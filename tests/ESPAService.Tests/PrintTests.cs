@@ -52,5 +52,25 @@ namespace ESPAService.Tests
                 foreach (var doc in docs) File.Delete(doc);
             }
         }
+
+        [Fact]
+        public void UnreadableZoneDocumentIsLeftOutAndInfoPageStillPrinted()
+        {
+            var corrupt = Path.Combine(StandIns.State, "docs", "12.pdf");
+            File.WriteAllText(corrupt, "kein PDF");
+            var printed = StandIns.Settled("printer");
+            var mark = StandIns.LogMark();
+            try
+            {
+                fixture.Handler.HandleEvent(StandIns.Message("Feuer Grp 12/3"));
+                var job = (string)StandIns.WaitFor("printer", printed)[0]["file"];
+                StandIns.WaitForLog("Print failed: " + corrupt, mark);
+                Assert.Equal(1, PdfReader.Open(job, PdfDocumentOpenMode.Import).PageCount);
+            }
+            finally
+            {
+                File.Delete(corrupt);
+            }
+        }
     }
 }

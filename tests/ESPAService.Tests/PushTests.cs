@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -39,6 +40,41 @@ namespace ESPAService.Tests
             Assert.Equal(JTokenType.Integer, body["id"].Type);
             Assert.NotNull(body["d"]);
             Assert.Equal(sent + 1, StandIns.Settled("apns"));
+        }
+
+        [Fact]
+        public void QuotesAndBackslashesInTheTextAreEscaped()
+        {
+            var text = "Feuer Grp 5/1 \"Nord\" C:\\";
+            var sent = StandIns.Settled("apns");
+            fixture.Handler.HandleEvent(StandIns.Message(text));
+            var body = (JObject)StandIns.WaitFor("apns", sent)[0]["body"];
+            Assert.Equal("Alarm Linie 5 " + text, (string)body["aps"]["alert"]["body"]);
+            Assert.Equal(text, (string)body["l"]);
+        }
+
+        [Fact]
+        public void ConfigWithoutPushSectionKeepsTokenAndReplacesPhones()
+        {
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(StandIns.Repo, "stubs", "data", "config.json")));
+            config.Remove("ApplePushInfo");
+            config["Phones"][1]["SendAlarm"] = true;
+            File.WriteAllText("config.cache", EspaEventHandler.Encrypt(config.ToString()));
+            StandIns.SetSetting("ConfigURL", "http://127.0.0.1:1/config");
+            try
+            {
+                fixture.Handler.LoadConfigInfo();
+                var sent = StandIns.Settled("apns");
+                fixture.Handler.HandleEvent(StandIns.Message("Feuer Grp 12/3"));
+                var requests = StandIns.WaitFor("apns", sent, 2);
+                Assert.Contains(requests, r => (string)r["path"] == "/3/device/" + new string('f', 64));
+                Assert.All(requests, r => Assert.Equal("bearer apns-bearer-config", (string)r["headers"]["Authorization"]));
+            }
+            finally
+            {
+                StandIns.SetSetting("ConfigURL", "http://127.0.0.1:8081/config");
+                fixture.Handler.LoadConfigInfo();
+            }
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Web;
 
 namespace ESPAService.Handler
 {
@@ -28,23 +29,30 @@ namespace ESPAService.Handler
         }
 
         /// <summary>
-        /// Reads until "&lt;EOF&gt;" has arrived or the server closes the stream (Read returns 0).
-        /// The returned text includes the marker.
+        /// Reads until "&lt;EOF&gt;" has arrived, the server closes the stream (Read returns 0) or
+        /// the read times out. The returned text includes the marker.
         /// </summary>
         private static string ReadMessage(SslStream sslStream)
         {
             byte[] buffer = new byte[2048];
             StringBuilder messageData = new StringBuilder();
             int bytes;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             do
             {
                 /* Read the  message sent by the server.
                  * The end of the message is signaled using the
                  * "<EOF>" marker.
                  */
-                bytes = sslStream.Read(buffer, 0, buffer.Length);
-
-                Decoder decoder = Encoding.UTF8.GetDecoder();
+                try
+                {
+                    bytes = sslStream.Read(buffer, 0, buffer.Length);
+                }
+                catch (IOException)
+                {
+                    // ReadTimeout passed: the server sends nothing when every frame was accepted.
+                    bytes = 0;
+                }
 
                 // Use Decoder class to convert from bytes to UTF8 
                 // in case a character spans two buffers.
@@ -100,7 +108,7 @@ namespace ESPAService.Handler
                             {
                                 log.Debug("ApplePush: Will SendNotification to " + p.User, Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
                                 string soundInfo = GetSoundInfo(p, notification);
-                                string wholemessage = "{\"aps\":{\"alert\":{\"title\":\"" + subject + "\",\"body\":\"" + messageText + "\"}" + soundInfo + "}" + GetAppPayload(notification) + "}";
+                                string wholemessage = "{\"aps\":{\"alert\":{\"title\":\"" + HttpUtility.JavaScriptStringEncode(subject) + "\",\"body\":\"" + HttpUtility.JavaScriptStringEncode(messageText) + "\"}" + soundInfo + "}" + GetAppPayload(notification) + "}";
                                 // The token is hex text; every two characters become one byte, so
                                 // 64 characters give the 32 bytes announced in the frame.
                                 SendNotificationToIPhone(sslStream, p.Token.ToUpper(), wholemessage);
@@ -109,7 +117,8 @@ namespace ESPAService.Handler
                             }
 
                             // Runs only after every frame is written, and blocks until the server
-                            // sends "<EOF>" or closes the connection.
+                            // sends "<EOF>", closes the connection or stays silent for 5 s.
+                            sslStream.ReadTimeout = 5000;
                             string test1 = ReadMessage(sslStream);
                             log.Debug("Apple said: " + test1, Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
                         }
@@ -200,7 +209,7 @@ namespace ESPAService.Handler
         private static void AddCustomInfo(StringBuilder retVal, string key, string value)
         {
             retVal.Append(",\"" + key + "\":\"");
-            retVal.Append(value);
+            retVal.Append(HttpUtility.JavaScriptStringEncode(value));
             retVal.Append('"');
         }
 
@@ -270,7 +279,9 @@ namespace ESPAService.Handler
 
                 foreach (Phone p in phones.Values)
                 {
-                    if (!(p.Type == null || p.Type.Equals("") || p.Type.Equals("IPhone")))
+                    // The token must be non-empty because it forms the frame.
+                    if (p.Token == null || p.Token.Length <= 0 ||
+                        !(p.Type == null || p.Type.Equals("") || p.Type.Equals("IPhone")))
                         continue;
 
                     switch (e.Type)

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Web;
 
 namespace ESPAService.Handler
 {
@@ -67,7 +68,7 @@ namespace ESPAService.Handler
                 string soundInfo = GetSoundInfo(p, notification);
                 // Shape: {"aps":{"alert":{"title":..,"body":..}[,"sound":..]},"L":..,...}. The
                 // event fields sit beside "aps", not inside it.
-                string bodyInfo = "{\"aps\":{\"alert\":{\"title\":\"" + subject + "\",\"body\":\"" + messageText + "\"}" + soundInfo + "}" + GetAppPayload(notification) + "}";
+                string bodyInfo = "{\"aps\":{\"alert\":{\"title\":\"" + HttpUtility.JavaScriptStringEncode(subject) + "\",\"body\":\"" + HttpUtility.JavaScriptStringEncode(messageText) + "\"}" + soundInfo + "}" + GetAppPayload(notification) + "}";
                 var req = new StringContent(bodyInfo, Encoding.UTF8, "application/json");
                 // The relative path is joined to BaseAddress, giving /3/device/<token>.
                 apiResults.Add(client.PostAsync("3/device/" + p.Token, req));
@@ -166,7 +167,7 @@ namespace ESPAService.Handler
         private static void AddCustomInfo(StringBuilder retVal, string key, string value)
         {
             retVal.Append(",\"" + key + "\":\"");
-            retVal.Append(value);
+            retVal.Append(HttpUtility.JavaScriptStringEncode(value));
             retVal.Append('"');
         }
 
@@ -241,12 +242,14 @@ namespace ESPAService.Handler
         }
 
         /// <summary>
-        /// Replaces the token and the whole phone set; phones missing from c are dropped. Phones
+        /// Replaces the token (kept when c has no ApplePushInfo) and the whole phone set; phones
+        /// missing from c are dropped. Phones
         /// are keyed by Id, so with a duplicate Id the last one wins.
         /// </summary>
         void IAlertHandler.SetConfig(ConfigInformation c)
         {
-            secToken = c.ApplePushInfo.Token;
+            if (c.ApplePushInfo != null)
+                secToken = c.ApplePushInfo.Token;
 
             phones.Clear();
             foreach (Phone phone in c.Phones)

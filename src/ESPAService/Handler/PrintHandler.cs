@@ -202,13 +202,23 @@ namespace ESPAService.Handler
 		{
 			if (File.Exists(file))
 			{
-				// Import mode is required before pages can be copied into another document.
-				PdfDocument groupPage = PdfReader.Open(file, PdfDocumentOpenMode.Import);
-				for (int i = 0; i < groupPage.PageCount; i++)
+				try
 				{
-					document.AddPage(groupPage.Pages[i]);
+					// Import mode is required before pages can be copied into another document.
+					PdfDocument groupPage = PdfReader.Open(file, PdfDocumentOpenMode.Import);
+					for (int i = 0; i < groupPage.PageCount; i++)
+					{
+						document.AddPage(groupPage.Pages[i]);
+					}
+					groupPage.Close();
 				}
-				groupPage.Close();
+				catch (Exception ex)
+				{
+					// An unreadable document is left out; the info page is printed all the same.
+					log.Warning(
+					  "PrintHandler: Print failed: " + file + ": " + ex,
+					  Log.ID_PRINT, Log.CATEGORY_DATA);
+				}
 			}
 			else
 			{
