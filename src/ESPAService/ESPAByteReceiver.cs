@@ -101,7 +101,7 @@ namespace ESPAService {
         /// </summary>
         private void HandlePreSelect(byte newByte)
         {
-            if (newByte == 0x05)
+            if (newByte == SerialCom.ENQ)
             {
                 serialCom.SendEOT();
                 state = State.IDLE;
@@ -143,7 +143,7 @@ namespace ESPAService {
             {
                 switch (messageState){
                     case MessageState.None:
-                        if (newByte == 0x01)
+                        if (newByte == SerialCom.SOH)
                         {
                             messageState = MessageState.Header;
                         }
@@ -153,7 +153,7 @@ namespace ESPAService {
                         }
                         break;
                     case MessageState.Header:
-                        if (newByte == 0x02)
+                        if (newByte == SerialCom.STX)
                         {
                             messageState = MessageState.DataIdentifier;
                             espaInfo.Header = buffer.ToArray();
@@ -165,7 +165,7 @@ namespace ESPAService {
                         }
                         break;
                     case MessageState.DataIdentifier:
-                        if (newByte == 0x1F)
+                        if (newByte == SerialCom.US)
                         {
                             messageState = MessageState.Data;
                             // A new entry is added only when a US (0x1F) arrives. If an identifier
@@ -173,7 +173,7 @@ namespace ESPAService {
                             espaInfo.ESPAInfoData.Add(new ESPAInfoData());
                             espaInfo.ESPAInfoData.Last().DataIdentifier = buffer.ToArray();
                             buffer.Clear();
-                        }else if (newByte == 0x03)
+                        }else if (newByte == SerialCom.ETX)
                         {
                             messageState = MessageState.None;
                         }
@@ -183,7 +183,7 @@ namespace ESPAService {
                         }
                         break;
                     case MessageState.Data:
-                        if (newByte == 0x1E)
+                        if (newByte == SerialCom.RS)
                         {
                             messageState = MessageState.DataIdentifier;
                             // The last data field before ETX is never stored, because only RS
@@ -209,10 +209,10 @@ namespace ESPAService {
         private void HandleMessageByte(byte newByte)
         {
             message.Add(newByte);
-            if (newByte == 0x04)
+            if (newByte == SerialCom.EOT)
             {
                 state = State.IDLE;
-            }else if (newByte == 0x01)
+            }else if (newByte == SerialCom.SOH)
             {
                 bcc = 0;
             }
@@ -220,7 +220,7 @@ namespace ESPAService {
             {
                 bcc ^= newByte;
             }
-            if (newByte == 0x03)
+            if (newByte == SerialCom.ETX)
             {
                 state = State.EXPECTING_BCC;
             }
@@ -270,10 +270,10 @@ namespace ESPAService {
         /// </summary>
         private void HandleSelectByte(byte newByte)
         {
-            if (newByte == 0x05 && state == State.MASTERPRESELECT)
+            if (newByte == SerialCom.ENQ && state == State.MASTERPRESELECT)
             {
                 state = State.MASTERSELECT;
-            }else if (newByte == 0x05 && state == State.PRESELECTED)
+            }else if (newByte == SerialCom.ENQ && state == State.PRESELECTED)
             {
                 state = State.SELECTED;
                 serialCom.SendACK();
