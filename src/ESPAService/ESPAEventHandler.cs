@@ -26,7 +26,7 @@ namespace ESPAService
     private int lastId;
     private readonly Log log;
 
-    private readonly FirebasePush fbp;
+    private readonly FirebasePush firebasePush;
     private readonly ApplePush2 applePush2;
     private readonly  MQTTnetHandler mqttHandler;
 
@@ -54,7 +54,7 @@ namespace ESPAService
 
       mqttHandler = new MQTTnetHandler(log);
       applePush2 = new ApplePush2(log, mqttHandler);
-      fbp = new FirebasePush(log, mqttHandler);
+      firebasePush = new FirebasePush(log, mqttHandler);
       var printHandler = new PrintHandler(log);
 
       // The MQTT handler can trigger a config reload, which runs LoadConfigInfo again and pushes
@@ -63,7 +63,7 @@ namespace ESPAService
       mqttHandler.SetTokenCallback(applePush2.DoTokenReceived);
 
       alertHandler.Add(applePush2);
-      alertHandler.Add(fbp);
+      alertHandler.Add(firebasePush);
       alertHandler.Add(printHandler);
       alertHandler.Add(new ServerHandler(log));
       alertHandler.Add(mqttHandler);

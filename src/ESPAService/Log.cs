@@ -13,7 +13,7 @@ namespace ESPAService
 
     internal static readonly int ID_APP_Start = 1;
     internal static readonly int ID_APP_STOP = 2;
-    internal static readonly int ID_COMPORT_UNAVAILABE = 3;
+    internal static readonly int ID_COMPORT_UNAVAILABLE = 3;
     internal static readonly int ID_DATA = 4;
     internal static readonly int ID_APPLE_NOTIFICATION = 5;
     internal static readonly int ID_FIREBASE_NOTIFICATION = 6;
@@ -80,7 +80,7 @@ namespace ESPAService
       System.GC.SuppressFinalize(this);
     }
 
-    protected virtual void Dispose(bool d)
+    protected virtual void Dispose(bool disposing)
     {
       eventLog1.Close();
     }

@@ -55,7 +55,7 @@ namespace ESPAService
 
             // The result is ignored, so a failed open leaves the object constructed with a closed
             // port, and later writes will throw.
-            OpenSeriallPort();
+            OpenSerialPort();
         }
 
         public void Dispose()
@@ -77,7 +77,7 @@ namespace ESPAService
 
         #endregion
 
-        private bool OpenSeriallPort()
+        private bool OpenSerialPort()
         {
             bool opened = false;
             try
@@ -105,7 +105,7 @@ namespace ESPAService
             }
             catch
             {
-                 log.Error("Could not open " + portName, Log.ID_COMPORT_UNAVAILABE, Log.CATEGORY_SERIAL);
+                 log.Error("Could not open " + portName, Log.ID_COMPORT_UNAVAILABLE, Log.CATEGORY_SERIAL);
             }
             return opened;
         }

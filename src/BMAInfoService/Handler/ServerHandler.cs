@@ -42,9 +42,9 @@ namespace BMAInfoService.Handler
                     var authString = ConfigurationManager.AppSettings["ConfigUser"] +
                         ":" + ConfigurationManager.AppSettings["ConfigPass"];
                     // Basic auth value is base64 of "user:pass", e.g. "a:b" gives "Basic YTpi".
-                    var encoding = Convert.ToBase64String(Encoding.UTF8.GetBytes(authString));
-                    var passwordHash = "Basic " + encoding;
-                    request.Headers.Add("Authorization", passwordHash);
+                    var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(authString));
+                    var authorizationHeader = "Basic " + credentials;
+                    request.Headers.Add("Authorization", authorizationHeader);
                     using (StreamReader reader =
                         new StreamReader(request.GetResponse().GetResponseStream(), Encoding.UTF8))
                     {

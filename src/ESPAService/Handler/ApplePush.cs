@@ -23,9 +23,9 @@ namespace ESPAService.Handler
         private readonly ConcurrentDictionary<long, Phone> phones = new ConcurrentDictionary<long, Phone>();
         private X509Certificate2 clientCertificate;
 
-        public ApplePush(Log logd)
+        public ApplePush(Log log)
         {
-            log = logd;
+            this.log = log;
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace ESPAService.Handler
                 {
                     // Wraps the single certificate from SetConfig; HandleAlert has already
                     // returned if it is null.
-                    var certificatesl = new X509Certificate2Collection(clientCertificate);
+                    var certificates = new X509Certificate2Collection(clientCertificate);
 
                     log.Debug("ApplePush: SendNotification got the certificate", Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
 
@@ -97,13 +97,13 @@ namespace ESPAService.Handler
                             log.Debug("ApplePush: SendNotification open SSLStream", Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
                             // Requires TLS 1.2 and checks revocation (last argument). The server
                             // is accepted only if ValidateServerCertificate sees no policy errors.
-                            sslStream.AuthenticateAsClient(serverName, certificatesl,
+                            sslStream.AuthenticateAsClient(serverName, certificates,
                             System.Security.Authentication.SslProtocols.Tls12, true);
 
                             log.Debug("ApplePush: SendNotification send authentication", Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
 
                             string subject = ConfigurationManager.AppSettings["NotificationSubject"];
-                            string messageText = GetGetNotificationMessage(notification);
+                            string messageText = GetNotificationMessage(notification);
                             foreach (Phone p in alertMe)
                             {
                                 log.Debug("ApplePush: Will SendNotification to " + p.User, Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
@@ -119,8 +119,8 @@ namespace ESPAService.Handler
                             // Runs only after every frame is written, and blocks until the server
                             // sends "<EOF>", closes the connection or stays silent for 5 s.
                             sslStream.ReadTimeout = 5000;
-                            string test1 = ReadMessage(sslStream);
-                            log.Debug("Apple said: " + test1, Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
+                            string reply = ReadMessage(sslStream);
+                            log.Debug("Apple said: " + reply, Log.ID_APPLE_NOTIFICATION, Log.CATEGORY_NETWORK);
                         }
                         // Close the client connection.
                     }
@@ -148,13 +148,13 @@ namespace ESPAService.Handler
                 writer.Write((byte)0);    // device token is 32 bytes
                 writer.Write((byte)32);
                 writer.Write(HexStringToByteArray(token));			 // device token
-                byte[] payload2 = System.Text.Encoding.UTF8.GetBytes(payload);
+                byte[] payloadBytes = System.Text.Encoding.UTF8.GetBytes(payload);
                 // Big-endian length, e.g. 300 bytes gives 300/256 = 1 and 300%256 = 44. A payload
                 // of 65,536 bytes or more makes the high byte exceed 255, and Convert.ToByte
                 // throws OverflowException.
-                writer.Write(Convert.ToByte(payload2.Length / 256));
-                writer.Write(Convert.ToByte(payload2.Length % 256));
-                writer.Write(payload2);
+                writer.Write(Convert.ToByte(payloadBytes.Length / 256));
+                writer.Write(Convert.ToByte(payloadBytes.Length % 256));
+                writer.Write(payloadBytes);
                 writer.Flush();
                 byte[] buffer = memoryStream.ToArray();
                 sslStream.Write(buffer);
@@ -225,7 +225,7 @@ namespace ESPAService.Handler
         /// EG", but "K1" gives "Alarm K1 EG". An empty Line also counts as all digits; a null Line
         /// takes the second branch.
         /// </summary>
-        public static string GetGetNotificationMessage(CookedESPAInfo n)
+        public static string GetNotificationMessage(CookedESPAInfo n)
         {
             StringBuilder content = new StringBuilder();
             if (n.Line != null && n.Line.All(char.IsDigit))

@@ -17,12 +17,12 @@ namespace ESPAService.Handler
         private readonly Log log;
         private readonly ConcurrentDictionary<long, Phone> phones = new ConcurrentDictionary<long, Phone>();
         private string secToken;
-        private BMAInfoService.Handler.MQTTnetHandler mQTTnetHandler;
+        private BMAInfoService.Handler.MQTTnetHandler mqttHandler;
 
-        public ApplePush2(Log logd, BMAInfoService.Handler.MQTTnetHandler mQTTnetHandler)
+        public ApplePush2(Log log, BMAInfoService.Handler.MQTTnetHandler mqttHandler)
         {
-            log = logd;
-            this.mQTTnetHandler = mQTTnetHandler;
+            this.log = log;
+            this.mqttHandler = mqttHandler;
         }
 
 
@@ -59,7 +59,7 @@ namespace ESPAService.Handler
             client.DefaultRequestHeaders.Add("apns-topic", "com.example.bmaInfo");
 
             string subject = System.Configuration.ConfigurationManager.AppSettings["NotificationSubject"];
-            string messageText = ApplePush.GetGetNotificationMessage(notification);
+            string messageText = ApplePush.GetNotificationMessage(notification);
 
             var apiResults = new List<System.Threading.Tasks.Task<HttpResponseMessage>>();
             foreach (Phone p in alertMe)
@@ -94,7 +94,7 @@ namespace ESPAService.Handler
                         ErrorMessage = returnString,
                         Token = alertMe[i].Token
                     };
-                    mQTTnetHandler.HandleSendError(eMessage);
+                    mqttHandler.HandleSendError(eMessage);
                 }
             }
 
@@ -237,7 +237,7 @@ namespace ESPAService.Handler
                     ErrorMessage = ex.Message,
                     Token = "ALL iPhones"
                 };
-                mQTTnetHandler.HandleSendError(eMessage);
+                mqttHandler.HandleSendError(eMessage);
             }
         }
 

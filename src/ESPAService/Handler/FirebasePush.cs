@@ -17,13 +17,13 @@ namespace ESPAService.Handler
 
         private long loadedVersion = 0;
         private readonly Log log;
-        private readonly BMAInfoService.Handler.MQTTnetHandler mQTTnetHandler;
+        private readonly BMAInfoService.Handler.MQTTnetHandler mqttHandler;
         private readonly ConcurrentDictionary<long, Phone> phones = new ConcurrentDictionary<long, Phone>();
         private FirebaseApp firebaseApp;
-        public FirebasePush(Log log, BMAInfoService.Handler.MQTTnetHandler mQTTnetHandler)
+        public FirebasePush(Log log, BMAInfoService.Handler.MQTTnetHandler mqttHandler)
         {
             this.log = log;
-            this.mQTTnetHandler = mQTTnetHandler;
+            this.mqttHandler = mqttHandler;
         }
 
         public void HandleAlert(CookedESPAInfo e)
@@ -103,7 +103,7 @@ namespace ESPAService.Handler
                                 ErrorMessage = response.Responses[i].Exception.Message,
                                 Token = registrationTokens[i]
                             };
-                            mQTTnetHandler.HandleSendError(eMessage);
+                            mqttHandler.HandleSendError(eMessage);
                             // The list keeps a trailing ", " after the last token.
                             tokens += registrationTokens[i] + ", ";
                         }
@@ -124,7 +124,7 @@ namespace ESPAService.Handler
                     ErrorMessage = ex.Message,
                     Token = "ALL Android"
                 };
-                mQTTnetHandler.HandleSendError(eMessage);
+                mqttHandler.HandleSendError(eMessage);
             }
         }
 
@@ -132,7 +132,7 @@ namespace ESPAService.Handler
         {
             Dictionary<string, string> retVal = new Dictionary<string, string>();
             string subject = System.Configuration.ConfigurationManager.AppSettings["NotificationSubject"];
-            string messageText = ApplePush.GetGetNotificationMessage(n);
+            string messageText = ApplePush.GetNotificationMessage(n);
             retVal["subject"] = subject;
             retVal["body"] = messageText;
 
