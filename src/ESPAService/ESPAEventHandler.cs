@@ -222,10 +222,9 @@ namespace ESPAService
     {
       foreach (var handler in alertHandler)
       {
-        var threadName = "ComComplete";
         var thread = new Thread(handler.ComCompleted)
         {
-          Name = threadName
+          Name = "ComComplete"
         };
         thread.Start();
       }

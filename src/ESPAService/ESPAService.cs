@@ -110,7 +110,7 @@ namespace ESPAService {
         /// Reloads the line configuration on each trigger, at start and then every 30 minutes.
         /// </summary>
         private class LoadLineInformationJob : IJob {
-            public async System.Threading.Tasks.Task Execute(IJobExecutionContext context) {
+            public async Task Execute(IJobExecutionContext context) {
                 await Task.Run(() => {
                     RunMe();
                 });

@@ -110,7 +110,7 @@ namespace BMAInfoService.Handler
 				string data = JsonConvert.SerializeObject(e);
 
 				// Topic has the form "<mainTopic>/<Type>/<Line>", e.g. "BMAInfo/Alarm/12".
-				var topic = mainTopic + "/" + e.Type.ToString() + "/" + e.Line;
+				var topic = mainTopic + "/" + e.Type + "/" + e.Line;
 				var message = new MqttApplicationMessageBuilder()
 					.WithTopic(topic)
 					.WithPayload(data)

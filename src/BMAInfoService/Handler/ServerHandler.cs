@@ -37,7 +37,7 @@ namespace BMAInfoService.Handler
                         AddField("melder", e.Melder, false) +
                         AddField("location", e.Location, false) +
                         AddField("type", e.Type, false) +
-                        AddField("id", e.Id.ToString()??"", false));
+                        AddField("id", e.Id.ToString(), false));
 
                     var authString = ConfigurationManager.AppSettings["ConfigUser"] +
                         ":" + ConfigurationManager.AppSettings["ConfigPass"];

@@ -217,7 +217,6 @@ namespace ESPAService.Handler
         {
             retVal.Append(",\"" + key + "\":");
             retVal.Append(value);
-            retVal.Append("");
         }
 
         /// <summary>
